@@ -1,5 +1,4 @@
 using System.Security.Cryptography.X509Certificates;
-using WelvalioCore.Json;
 using ObvaTro.Core;
 using Microsoft.AspNetCore.Http;
 
