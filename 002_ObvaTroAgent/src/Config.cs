@@ -20,7 +20,13 @@ public sealed class AgentConfig
 
     /// <summary>The website channel the fleet can go through when the controller cannot be reached directly.</summary>
     public string RelayChan { get; set; } = "";
-    public string RelaySite { get; set; } = "https://website.example";
+    private string _relaySite = "https://website.example";
+    /// <summary>OBVATRO_SITE wins, as it does for InviteFlow; a save keeps the address in use.</summary>
+    public string RelaySite
+    {
+        get => Environment.GetEnvironmentVariable("OBVATRO_SITE") is { Length: > 0 } s ? s.TrimEnd('/') : _relaySite;
+        set => _relaySite = value;
+    }
 
     /// <summary>OBVATRO_DIR points the agent at a scratch folder (for tests and the demo). No shipped build ever sets it.</summary>
     public static string? TestFolder =>
@@ -92,7 +98,8 @@ public sealed class AgentConfig
     /// <summary>Called when the controller deliberately removes this agent; a missing file is not an error.</summary>
     public static void Delete()
     {
-        try { File.Delete(FilePath); }
+        // The copy one save back goes too, or Load would bring the pairing back.
+        try { File.Delete(FilePath); File.Delete(FilePath + ".bak"); }
         catch { }
     }
 }

@@ -378,8 +378,8 @@ public sealed partial class MainWindow : Window
         try
         {
             var results = await _svc.CheckAllAsync();
-            IEnumerable<string> lines = results.Select(r => (r.ok ? "✓  " : "✗  ") + r.pc.Name + "   " + (r.ok ? "answers" : "did not answer: " + r.detail));
-            await Say(results.All(r => r.ok) ? "All your PCs answer" : "Some PCs did not answer", string.Join("\n", lines));
+            IEnumerable<string> lines = results.Select(r => (r.Ok ? "✓  " : "✗  ") + r.Pc.Name + "   " + (r.Ok ? "answers" : "did not answer: " + r.Info));
+            await Say(results.All(r => r.Ok) ? "All your PCs answer" : "Some PCs did not answer", string.Join("\n", lines));
         }
         finally { UpdateSummary(); }
     }
@@ -877,7 +877,7 @@ public sealed partial class MainWindow : Window
             if (_svc.Account.IsLinked) await _svc.Account.UnlinkAsync();
             else
             {
-                string? error = await _svc.Account.LinkAsync(s => AccountButton.Content = s);
+                string? error = await _svc.Account.LinkAsync(s => AccountButton.Content = s, CancellationToken.None);
                 if (error != null) await Say("Could not link", error);
             }
         }

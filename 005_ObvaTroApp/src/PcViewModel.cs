@@ -2,9 +2,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using ObvaTro.Controller;
 using ObvaTro.Core;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Media;
-using Windows.UI;
 
 namespace ObvaTro.App;
 
@@ -13,7 +10,7 @@ namespace ObvaTro.App;
 /// and adds the things only this machine needs: whether somebody here is waiting for its
 /// answer, and the last result to show.
 /// </summary>
-public sealed class PcViewModel : INotifyPropertyChanged
+public sealed partial class PcViewModel : INotifyPropertyChanged
 {
     private bool _online;
     private DateTimeOffset _lastSeen;
@@ -35,7 +32,7 @@ public sealed class PcViewModel : INotifyPropertyChanged
         get => _online;
         // Raised even when the value is unchanged, so every card property that depends on online
         // state is re-read on each refresh.
-        private set { Set(ref _online, value); Changed(nameof(StatusBrush), nameof(StatusText), nameof(Dim), nameof(ActionsEnabled)); }
+        private set { Set(ref _online, value); Changed("StatusBrush", nameof(StatusText), nameof(Dim), nameof(ActionsEnabled)); }
     }
 
     /// <summary>Last inventory reply, shown in the card body. Empty until the PC has answered once.</summary>
@@ -46,7 +43,7 @@ public sealed class PcViewModel : INotifyPropertyChanged
         // from the reply.
         set { _info = value; _infoAt = DateTimeOffset.UtcNow; Changed(
             nameof(Subtitle), nameof(CpuPercent), nameof(CpuText), nameof(RamPercent), nameof(RamText),
-            nameof(DiskPercent), nameof(DiskText), nameof(UptimeText), nameof(HasInfo), nameof(HasInfoVisibility),
+            nameof(DiskPercent), nameof(DiskText), nameof(UptimeText), nameof(HasInfo), "HasInfoVisibility",
             nameof(Warning), nameof(HasWarning)); }
     }
 
@@ -161,12 +158,6 @@ public sealed class PcViewModel : INotifyPropertyChanged
     /// </summary>
     public static string Span(TimeSpan t) => t.TotalDays >= 1 ? $"{(int)t.TotalDays} d {t.Hours} h"
         : t.TotalHours >= 1 ? $"{(int)t.TotalHours} h {t.Minutes} min" : $"{(int)t.TotalMinutes} min";
-
-    /// <summary>
-    /// A new brush is built on every read.
-    /// </summary>
-    public Brush StatusBrush => new SolidColorBrush(Online ? Color.FromArgb(255, 46, 160, 67) : Color.FromArgb(255, 140, 150, 160));
-    public Visibility HasInfoVisibility => HasInfo ? Visibility.Visible : Visibility.Collapsed;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
