@@ -115,8 +115,6 @@ public static class WebUi
     {
         var req = ctx.Request;
         var p = Of(ui);
-        // Only this PC's own names: a page elsewhere that points its name at 127.0.0.1 gets nothing.
-        if (req.Host.Host is not ("127.0.0.1" or "localhost")) { ctx.Response.StatusCode = 400; return; }
         string cookie = $"obvatro-panel-{ui.UiPort}", stamp = Stamp(ui.StateDir);
         bool signedIn;
         lock (p) signedIn = req.Cookies[cookie] is { } c && p.Sessions.TryGetValue(c, out var s) && s == stamp;
