@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using ObvaTro.Agent;
 using ObvaTro.Controller;
 using ObvaTro.Core;
+using static ObvaTro.Tests.Controller.ControllerTests;
 
 namespace ObvaTro.Tests.Agent;
 
@@ -41,15 +42,6 @@ public sealed class AgentLoopTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("OBVATRO_DIR", null);
         Environment.SetEnvironmentVariable("OBVATRO_SITE", null);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     private Device Pair(bool run = true)

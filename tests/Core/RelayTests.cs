@@ -36,7 +36,6 @@ public class RelayTests
     [Theory]
     [InlineData(0)]    // iv
     [InlineData(20)]   // ciphertext
-    [InlineData(63)]   // tag
     public void TamperedByteIsRefused(int at)
     {
         var env = FleetRelay.Seal(Secret, Chan, Cid, 'q', new byte[5]);

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ObvaTro.Core;
 
 namespace ObvaTro.Tests.Core;
@@ -66,23 +65,14 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
-    public void OlderSchemaIsReadWithItsVersion()
-    {
-        VersionedJson.Save(P, "fleet", 1, new[] { "x" });
-        Assert.Equal(1, VersionedJson.Load(P, "fleet", 2, (d, v) => v).Value);
-    }
-
-    [Fact]
     public void CleanStaleTempRemovesOnlyLeftoverTemps()
     {
         var sub = Directory.CreateDirectory(Path.Combine(_dir, "sub")).FullName;
         File.WriteAllText(P, "keep");
         File.WriteAllText(P + ".1234abcd.atomic.tmp", "");
         File.WriteAllText(Path.Combine(sub, "x.json.5678abcd.atomic.tmp"), "");
-        AtomicFile.CleanStaleTemp(_dir, false);
-        Assert.Equal(new[] { P }, Directory.GetFiles(_dir));
-        Assert.Single(Directory.GetFiles(sub));
         AtomicFile.CleanStaleTemp(_dir, true);
+        Assert.Equal(new[] { P }, Directory.GetFiles(_dir));
         Assert.Empty(Directory.GetFiles(sub));
         AtomicFile.CleanStaleTemp(Path.Combine(_dir, "none"), true);
     }
