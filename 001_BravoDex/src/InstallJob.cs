@@ -86,18 +86,23 @@ namespace BravoDex {
                 if (!File.Exists(Path.Combine(app, "WELVALIO-Fleet.exe"))) throw new InvalidOperationException("The installer file is damaged (WELVALIO Fleet is missing from it). Download it again.");
 
                 if (UninstallFirst && !string.IsNullOrEmpty(PreviousDir)) report(95, "Removing the previous version");
+                // Read before the clean install removes the desktop shortcut, which Register recreates.
+                bool hadDesktop = File.Exists(Sys.DesktopLink) || File.Exists(Sys.OldDesktopLink);
                 // The previous copy is removed only after the new files have been checked, so a
                 // damaged payload leaves it in place.
-                if (UninstallFirst && !string.IsNullOrEmpty(PreviousDir)) Sys.RemovePrevious(PreviousDir, FinalDir);
+                try { if (UninstallFirst && !string.IsNullOrEmpty(PreviousDir)) Sys.RemovePrevious(PreviousDir, FinalDir); }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { throw new InvalidOperationException(InUse); }
                 report(96, "Finishing");
                 Swap(app, FinalDir);
-                Register();
+                Register(hadDesktop);
                 report(100, "Done");
             } finally {
                 Sys.DeleteDirQuiet(work);
                 Sys.DeleteDirQuiet(staging);
             }
         }
+
+        const string InUse = "WELVALIO Fleet's folder is in use. Close WELVALIO Fleet (also from the tray icon near the clock) and try again.";
 
         /// <summary>
         /// The current copy is renamed aside rather than deleted, so it can be put back if the new
@@ -109,17 +114,16 @@ namespace BravoDex {
             if (Directory.Exists(old)) Sys.DeleteDir(old);
             try { Directory.Move(target, old); }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-                { throw new InvalidOperationException("WELVALIO Fleet's folder is in use. Close WELVALIO Fleet (also from the tray icon near the clock) and try again."); }
+                { throw new InvalidOperationException(InUse); }
             try { Directory.Move(staging, target); }
             catch (Exception) { Directory.Move(old, target); throw; }  // put the old copy back
             Sys.DeleteDirQuiet(old);
         }
 
-        void Register() {
+        void Register(bool hadDesktop) {
             string exe = Path.Combine(FinalDir, "WELVALIO-Fleet.exe");
             Sys.TryDelete(Sys.OldStartMenuLink);
             // An existing desktop shortcut is recreated even when the box is unchecked.
-            bool hadDesktop = File.Exists(Sys.OldDesktopLink);
             Sys.TryDelete(Sys.OldDesktopLink);
             Sys.MakeShortcut(Sys.StartMenuLink, exe, FinalDir, "WELVALIO Fleet - look after your PCs from one place");
             if (DesktopShortcut || hadDesktop) Sys.MakeShortcut(Sys.DesktopLink, exe, FinalDir, "WELVALIO Fleet - look after your PCs from one place");

@@ -298,7 +298,7 @@ namespace BravoDex {
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // Resolve returns the typed folder itself unless it fell back to a subfolder. A
             // different result means the subfolder is used.
-            if (dir != Path.GetFullPath(_path.Text.Trim()).TrimEnd('\\')) {
+            if (dir != Path.GetFullPath(Environment.ExpandEnvironmentVariables(_path.Text.Trim())).TrimEnd('\\', '/')) {
                 if (MessageBox.Show(this, "That folder already has other files, so WELVALIO Fleet goes into a new folder inside it:\n\n" + dir + "\n\nContinue?",
                     "BravoDex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             }

@@ -113,18 +113,19 @@ namespace BravoDex {
             try { File.Delete(file); } catch (Exception) { }
         }
 
-        // The clean install: the previous copy's shortcuts, Settings > Apps entry and files go. When
-        // the new folder (and its staging folder beside it) lies inside the previous one, they stay.
+        // The clean install: the previous copy's files go, then its shortcuts and Settings > Apps
+        // entry, so a copy that could not be removed stays registered. When the new folder (and
+        // its staging folder beside it) lies inside the previous one, they stay.
         public static void RemovePrevious(string previous, string keep) {
+            char sep = Path.DirectorySeparatorChar;
+            if (Directory.Exists(previous) && !keep.StartsWith(previous.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase)) DeleteDir(previous);
+            else if (Directory.Exists(previous))
+                foreach (string entry in Directory.GetFileSystemEntries(previous)) {
+                    if ((keep + sep).StartsWith(entry + sep, StringComparison.OrdinalIgnoreCase) || (keep + ".setup" + sep).StartsWith(entry + sep, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (Directory.Exists(entry)) DeleteDir(entry); else File.Delete(entry);
+                }
             foreach (string link in new[] { StartMenuLink, DesktopLink, OldStartMenuLink, OldDesktopLink }) TryDelete(link);
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
-            if (!Directory.Exists(previous)) return;
-            char sep = Path.DirectorySeparatorChar;
-            if (!keep.StartsWith(previous.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase)) { DeleteDir(previous); return; }
-            foreach (string entry in Directory.GetFileSystemEntries(previous)) {
-                if ((keep + sep).StartsWith(entry + sep, StringComparison.OrdinalIgnoreCase) || (keep + ".setup" + sep).StartsWith(entry + sep, StringComparison.OrdinalIgnoreCase)) continue;
-                if (Directory.Exists(entry)) DeleteDir(entry); else File.Delete(entry);
-            }
         }
 
         // The shortcuts, and those of the earlier name, which an install replaces.

@@ -121,6 +121,15 @@ public class SetupTests : IClassFixture<SetupBuilds>
     }
 
     [Fact]
+    public void CleanReinstallKeepsTheDesktopShortcut()
+    {
+        Assert.Equal(0, Setup(_builds.V1, "/DESKTOP").Code);
+        var run = Setup(_builds.V1, "/UNINSTALLFIRST");
+        Assert.True(run.Code == 0, run.Output);
+        Assert.True(File.Exists(Path.Combine(_home, "Desktop", "WELVALIO Fleet.lnk")));
+    }
+
+    [Fact]
     public void DowngradeIsRefusedUnlessAllowed()
     {
         Assert.Equal(0, Setup(_builds.V2).Code);
