@@ -697,6 +697,7 @@ public sealed class MainForm : Form
         void ShowAccount()
         {
             account.Text = _svc.Account.IsLinked ? "Unlink account" : "Link account";
+            ShowAccountButton();
             inviteBtn.Enabled = _svc.Account.IsLinked;
             // Once a link has been made, its instructions stay on screen instead of the account
             // text.
