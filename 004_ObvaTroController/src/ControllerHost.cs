@@ -164,7 +164,10 @@ public sealed class ControllerHost : IAsyncDisposable
             try { await app.StartAsync(); }
             catch (Exception e)
             {
-                // Same as above: no host is returned, so the lock must be freed before returning.
+                // Same as above: no host is returned, so the lock, the built app and the
+                // certificate must be freed before returning.
+                await app.DisposeAsync();
+                cert.Dispose();
                 owner.Dispose();
                 return (null, $"The controller could not listen on port {port}: {e.Message} (is another program using it?)");
             }
@@ -411,8 +414,9 @@ public sealed class ControllerHost : IAsyncDisposable
             var ip = ctx.Connection.RemoteIpAddress;
             // Private IPv4 ranges 10/8, 172.16/12 and 192.168/16, plus loopback. The address is
             // compared in its IPv4 form, so a client reached over an IPv4-mapped IPv6 socket still
-            // matches.
-            bool lan = ip is not null && (IPAddress.IsLoopback(ip) || ip.MapToIPv4() is { } v4 && (v4.GetAddressBytes()[0] == 10
+            // matches; any other IPv6 address is not one of these ranges.
+            bool lan = ip is not null && (IPAddress.IsLoopback(ip) || (ip.AddressFamily == AddressFamily.InterNetwork || ip.IsIPv4MappedToIPv6)
+                && ip.MapToIPv4() is { } v4 && (v4.GetAddressBytes()[0] == 10
                 || (v4.GetAddressBytes()[0] == 172 && v4.GetAddressBytes()[1] >= 16 && v4.GetAddressBytes()[1] <= 31)
                 || (v4.GetAddressBytes()[0] == 192 && v4.GetAddressBytes()[1] == 168)));
             if (!lan || !File.Exists(agentFile)) return Results.NotFound();
