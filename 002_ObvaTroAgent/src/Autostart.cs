@@ -25,14 +25,15 @@ internal static class Autostart
         var p = new ProcessStartInfo("schtasks.exe") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in args) p.ArgumentList.Add(a);
         using var proc = Process.Start(p)!;
-        // Both streams are read to the end before the wait, so the 15-second limit only starts
-        // once the child has closed its output.
-        var output = proc.StandardOutput.ReadToEnd() + proc.StandardError.ReadToEnd();
+        // Both streams are read while the wait runs, so a child that stalls or fills one of them
+        // is still held to the 15-second limit.
+        var output = proc.StandardOutput.ReadToEndAsync();
+        var errors = proc.StandardError.ReadToEndAsync();
         // A child that does not give back (an update blocked on a prompt, say) must not hold this install hostage forever.
         proc.WaitForExit(15_000);
-        // -1 stands for a child still running after the wait. Callers treat any non-zero code as
-        // failure.
-        return (proc.HasExited ? proc.ExitCode : -1, output.Trim());
+        // -1 stands for a child still running after the wait, with no output. Callers treat any
+        // non-zero code as failure.
+        return proc.HasExited ? (proc.ExitCode, (output.Result + errors.Result).Trim()) : (-1, "");
     }
 
     private static string RunName => AgentConfig.IsTest ? "ObvaTroAgentTest" : "ObvaTroAgent";

@@ -78,9 +78,9 @@ public sealed class AgentConfig
             try
             {
                 // Reached only when reading or parsing agent.json throws. A missing or damaged
-                // backup also ends in null.
+                // backup, or one a newer agent wrote, also ends in null.
                 var b = JsonSerializer.Deserialize<AgentConfig>(File.ReadAllText(FilePath + ".bak"));
-                if (b is not null) { AgentLog.Write("agent.json was damaged; using the copy one save back."); return b; }
+                if (b is { Schema: <= 1 }) { AgentLog.Write("agent.json was damaged; using the copy one save back."); return b; }
             }
             catch { }
             return null;

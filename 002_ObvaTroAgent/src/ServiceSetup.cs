@@ -39,7 +39,9 @@ internal static class ServiceSetup
             {
                 Directory.CreateDirectory(AgentConfig.Folder);
                 File.Copy(user, AgentConfig.FilePath, overwrite: true);
+                // The copy one save back goes too, or the user's agent would load that pairing again.
                 File.Delete(user);
+                File.Delete(user + ".bak");
             }
             if (AgentConfig.Load() is null) { AgentLog.Write("Service: not installed, this PC is not paired."); return 3; }
 
