@@ -100,7 +100,10 @@ public sealed class FleetAccount {
             // With a 2-second pause, the 10-minute deadline allows about 300 polls. Cancelling
             // throws out of the delay.
             await Task.Delay(2000, ct);
-            var p = await CallAsync(new { action = "link_poll", code }, null, ct);
+            JsonObject p;
+            // A network error or a timed-out call is a dropped moment too: ask again.
+            try { p = await CallAsync(new { action = "link_poll", code }, null, ct); }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested) { continue; }
             switch ((string?)p["state"]) {
                 case "linked":
                     _token = (string?)p["token"];

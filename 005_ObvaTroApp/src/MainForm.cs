@@ -46,6 +46,8 @@ public sealed class MainForm : Form
     /// Drives _svc.Tick and the list refresh every 3 seconds.
     /// </summary>
     readonly System.Windows.Forms.Timer _timer = new() { Interval = 3000 };
+    /// <summary>True while CheckAllAsync runs, so the tick does not turn Check on again.</summary>
+    bool _checking;
 
     // ---------------------------------------------------------------------
     public MainForm()
@@ -297,9 +299,9 @@ public sealed class MainForm : Form
         if (_summary.Text != text) _summary.Text = text;
         // The signed-in-only notice shows only when there are PCs and this copy is not installed.
         _notInstalled.Visible = all > 0 && !Capabilities.IsInstalled;
-        // Check and the bulk update are off while no PC answers; this also re-enables Check after
-        // CheckAllAsync.
-        _check.Enabled = online > 0;
+        // Check and the bulk update are off while no PC answers; Check is also off while
+        // CheckAllAsync runs, and this re-enables it after.
+        _check.Enabled = online > 0 && !_checking;
         _update.Enabled = online > 0;
 
         // Shows "Nothing yet." before the first activity event; after that, FillActivity runs on
@@ -410,13 +412,14 @@ public sealed class MainForm : Form
     async Task CheckAllAsync()
     {
         _check.Enabled = false;
+        _checking = true;
         try
         {
             var results = await _svc.CheckAllAsync();
             var lines = results.Select(r => (r.Ok ? "OK      " : "FAILED  ") + r.Pc.Name + "   " + (r.Ok ? "answers" : "did not answer: " + r.Info));
             Say(results.All(r => r.Ok) ? "All your PCs answer" : "Some PCs did not answer", string.Join("\n", lines));
         }
-        finally { Refill(); }
+        finally { _checking = false; Refill(); }
     }
 
     async Task PcCheckAsync(PcViewModel pc)
@@ -996,7 +999,8 @@ public sealed class MainForm : Form
         if (!File.Exists(AgentExe))
         {
             Say("The helper file is missing", "ObvaTro-Agent.exe should be in the same folder as ObvaTro.exe. Run ObvaTro's Setup again.");
-            return (false, 0);
+            // -1, unlike a refused administrator question (0): the callers say nothing more.
+            return (false, -1);
         }
         try
         {
@@ -1041,7 +1045,8 @@ public sealed class MainForm : Form
         var resultFile = Path.Combine(Path.GetTempPath(), "obvatro-pair-" + Guid.NewGuid().ToString("N") + ".txt");
         // Pairing is not waited for: the helper writes "OK" or an error text to resultFile, and
         // that file is polled below.
-        var (launched, _) = RunHelper("--pair \"" + text + "\" --result \"" + resultFile + "\"");
+        var (launched, code) = RunHelper("--pair \"" + text + "\" --result \"" + resultFile + "\"");
+        if (!launched && code < 0) return;
         if (!launched) { Say("Nothing was changed", "Windows' administrator question was not approved, so this PC was not paired."); return; }
 
         string? answer = null;
@@ -1072,6 +1077,7 @@ public sealed class MainForm : Form
             return;
         // RunHelper blocks until the elevated helper exits, so it runs off the UI thread.
         var (launched, code) = await Task.Run(() => RunHelper("--install-service"));
+        if (!launched && code < 0) return;
         if (!launched) Say("Nothing was changed", "Windows' administrator question was not approved.");
         else if (code != 0) Say("It did not work", "The service could not be set up (code " + code + "). The helper's log is in %APPDATA%\\ObvaTro\\agent.log.");
     }
@@ -1084,6 +1090,7 @@ public sealed class MainForm : Form
             "That PC can no longer see this one or give it orders. Nothing on this PC is deleted. To be managed again, pair with a new key. Windows asks for an administrator's approval."))
             return;
         var (launched, code) = await Task.Run(() => RunHelper("--unpair"));
+        if (!launched && code < 0) return;
         if (!launched) Say("Nothing was changed", "Windows' administrator question was not approved.");
         else if (code != 0) Say("It did not fully work", "The helper reported code " + code + ". Look at this window again; if it still says managed, use the ObvaTro helper's icon in the tray.");
     }

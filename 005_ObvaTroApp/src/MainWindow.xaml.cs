@@ -25,6 +25,8 @@ public sealed partial class MainWindow : Window
     private readonly Action _quit;
     private readonly DispatcherQueueTimer _timer;
     private bool _dialogOpen;
+    /// <summary>True while OnCheckAll runs, so the tick does not turn Check on again.</summary>
+    private bool _checking;
 
     /// <summary>The agent beside this program: it does the pairing work with administrator rights (--pair, --unpair, --install-service).</summary>
     private static string AgentExe => Path.Combine(AppContext.BaseDirectory, "ObvaTro-Agent.exe");
@@ -111,8 +113,8 @@ public sealed partial class MainWindow : Window
         if (!File.Exists(AgentExe))
         {
             await Say("The helper file is missing", "ObvaTro-Agent.exe should be in the same folder as ObvaTro.exe. Unzip the whole ObvaTro download again and keep its files together.");
-            // Both a missing helper and a declined prompt return (false, 0).
-            return (false, 0);
+            // -1, unlike a declined prompt (0): the callers say nothing more.
+            return (false, -1);
         }
         try
         {
@@ -172,7 +174,8 @@ public sealed partial class MainWindow : Window
         // A fresh random name per attempt keeps an answer left over from an earlier attempt from
         // being read as this one's.
         string resultFile = Path.Combine(Path.GetTempPath(), "obvatro-pair-" + Guid.NewGuid().ToString("N") + ".txt");
-        (bool started, _) = await RunHelperAsync($"--pair \"{key}\" --result \"{resultFile}\"");
+        (bool started, int exit) = await RunHelperAsync($"--pair \"{key}\" --result \"{resultFile}\"");
+        if (!started && exit < 0) return;
         if (!started)
         {
             await Say("Nothing was changed", "Windows' administrator question was not approved, so this PC was not paired.");
@@ -207,6 +210,7 @@ public sealed partial class MainWindow : Window
             return;
         (bool started, int exit) = await RunHelperAsync("--install-service");
         RefreshThisPc();
+        if (!started && exit < 0) return;
         if (!started) await Say("Nothing was changed", "Windows' administrator question was not approved.");
         else if (exit != 0) await Say("It did not work", "The service could not be set up (code " + exit + "). The helper's log is in %APPDATA%\\ObvaTro\\agent.log.");
     }
@@ -220,6 +224,7 @@ public sealed partial class MainWindow : Window
             return;
         (bool started, int exit) = await RunHelperAsync("--unpair");
         RefreshThisPc();
+        if (!started && exit < 0) return;
         if (!started) await Say("Nothing was changed", "Windows' administrator question was not approved.");
         else if (exit != 0) await Say("It did not fully work", "The helper reported code " + exit + ". Check this tab again; if it still says managed, use the ObvaTro icon of the helper in the tray.");
     }
@@ -300,9 +305,9 @@ public sealed partial class MainWindow : Window
         NoActivity.Visibility = _svc.Activity.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         PermanentBar.IsOpen = all > 0 && !Capabilities.IsInstalled && !_settings.HidePermanentNote;
         EmptyBox.Visibility = all == 0 ? Visibility.Visible : Visibility.Collapsed;
-        // Both fleet actions need at least one online PC. This also re-enables the Check button
-        // that OnCheckAll turned off.
-        CheckButton.IsEnabled = on > 0;
+        // Both fleet actions need at least one online PC. Check also stays off while OnCheckAll
+        // runs, and this re-enables it after.
+        CheckButton.IsEnabled = on > 0 && !_checking;
         UpdateButton.IsEnabled = on > 0;
         Tray?.SetText(all == 0 ? "ObvaTro - no PC yet" : $"ObvaTro - {on} of {all} PCs online");
     }
@@ -375,13 +380,14 @@ public sealed partial class MainWindow : Window
     private async void OnCheckAll(object sender, RoutedEventArgs e)
     {
         CheckButton.IsEnabled = false;
+        _checking = true;
         try
         {
             var results = await _svc.CheckAllAsync();
             IEnumerable<string> lines = results.Select(r => (r.Ok ? "✓  " : "✗  ") + r.Pc.Name + "   " + (r.Ok ? "answers" : "did not answer: " + r.Info));
             await Say(results.All(r => r.Ok) ? "All your PCs answer" : "Some PCs did not answer", string.Join("\n", lines));
         }
-        finally { UpdateSummary(); }
+        finally { _checking = false; UpdateSummary(); }
     }
 
     private async void OnPcCheck(object sender, RoutedEventArgs e)
@@ -786,6 +792,7 @@ public sealed partial class MainWindow : Window
         void ShowInviteState()
         {
             account.Content = _svc.Account.IsLinked ? "Unlink account" : "Link account";
+            ShowAccountButton();
             inviteBtn.IsEnabled = _svc.Account.IsLinked;
             // Once an invite link is showing, its instructions stay in place of the account text.
             if (inviteBox.Visibility == Visibility.Collapsed)

@@ -1,8 +1,14 @@
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using ObvaTro.Agent;
 using ObvaTro.App;
 using ObvaTro.Controller;
 using ObvaTro.Core;
 using ObvaTro.Host;
+using static ObvaTro.Tests.Controller.ControllerTests;
 
 namespace ObvaTro.Tests.App;
 
@@ -149,6 +155,45 @@ public sealed class FleetServiceTests : IAsyncLifetime
         // Keys of attempts that did not pair stop working.
         Assert.Empty(app.Host.Fleet.PendingSecrets);
         Assert.Single(app.Host.Fleet.Devices);
+    }
+
+    [Fact]
+    public async Task Linking_asks_again_after_a_dropped_poll()
+    {
+        // The browser that opens the link page: here a program that does nothing.
+        var browser = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "bin")).FullName, "xdg-open");
+        File.WriteAllText(browser, "#!/bin/sh\n");
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(browser) + ":" + path);
+        var url = $"http://127.0.0.1:{FreePort()}";
+        var builder = WebApplication.CreateBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls(url);
+        await using var site = builder.Build();
+        var polls = 0;
+        site.MapPost("/api/fleet.php", async (HttpContext ctx) =>
+        {
+            var action = (string?)(await JsonNode.ParseAsync(ctx.Request.Body))!["action"];
+            // A connection of its own for each call; the first poll meets a dropped one, the next
+            // hears that the link is gone.
+            ctx.Response.Headers.Connection = "close";
+            if (action == "link_poll" && ++polls == 1) { ctx.Abort(); return; }
+            await ctx.Response.WriteAsync(action == "link_start" ? $"{{\"ok\":true,\"code\":\"c1\",\"url\":\"{url}/link/c1\"}}" : "{\"ok\":false,\"state\":\"gone\"}");
+        });
+        await site.StartAsync();
+        Environment.SetEnvironmentVariable("OBVATRO_SITE", url);
+        try
+        {
+            var account = new FleetAccount(Path.Combine(_dir, "account"));
+            Assert.Equal("The link expired. Press Link account again.", await account.LinkAsync(_ => { }, CancellationToken.None));
+            Assert.Equal(2, polls);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("OBVATRO_SITE", null);
+        }
     }
 
     [Fact]
