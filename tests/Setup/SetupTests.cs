@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace ObvaTro.Tests.Setup;
 
-// Builds Setup.exe twice from 001_BravoDex (1.0.0 and 2.0.0, each with a payload of dummy release
+// Builds Setup.exe twice from BravoDex (1.0.0 and 2.0.0, each with a payload of dummy release
 // files) and runs it silently under Mono with a HOME of its own per test, as a user's command line
 // does. Mono and Debian's 7-Zip must be installed: without them the tests fail.
 public sealed class SetupBuilds : IDisposable
@@ -31,7 +31,7 @@ public sealed class SetupBuilds : IDisposable
         string repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "ObvaTro.sln"))) repo = Path.GetDirectoryName(repo)!;
         var (code, output) = Exec(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", null,
-            "build", Path.Combine(repo, "001_BravoDex", "BravoDex.csproj"), "-nodeReuse:false", "-p:Version=" + version,
+            "build", Path.Combine(repo, "BravoDex", "BravoDex.csproj"), "-nodeReuse:false", "-p:Version=" + version,
             "-p:PayloadDir=" + rel, "-p:OutDir=" + outDir, "-p:IntermediateOutputPath=" + Path.Combine(Root, "obj-" + version) + "/");
         Assert.True(code == 0, "Setup " + version + " did not build:\n" + output);
         return Path.Combine(outDir, "Setup.exe");

@@ -1,4 +1,4 @@
-// Stand-in for 7-Zip's library 7z.dll, which Setup (001_BravoDex) carries beside its 7z.exe
+// Stand-in for 7-Zip's library 7z.dll, which Setup (BravoDex) carries beside its 7z.exe
 // (stubs/7z/exe). It does not unpack anything itself: it hands the work on to Debian's 7-Zip
 // (`7z`, package p7zip-full) with the same switches (x, -o, -y, -bsp1, -bso0), turning the
 // Windows backslashes in names such as "modern\*" into slashes on Linux. Debian's 7z inherits the

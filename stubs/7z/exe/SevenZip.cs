@@ -1,4 +1,4 @@
-// Stand-in for 7-Zip's console program 7z.exe, which Setup (001_BravoDex) carries as a resource
+// Stand-in for 7-Zip's console program 7z.exe, which Setup (BravoDex) carries as a resource
 // and starts to unpack its payload (InstallJob.Extract). It is a net48 console program so that it
 // runs wherever Setup runs: on Windows, and under Mono, which starts a managed .exe through the
 // runtime itself. Like the real 7z.exe it does nothing without 7z.dll beside it: it loads that
