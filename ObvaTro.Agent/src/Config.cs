@@ -110,7 +110,7 @@ internal static class AgentLog
     private static readonly object Gate = new();
     /// <summary>Why the diary could not be read or written, or empty when it can. The app asks this, because a diary that cannot be written is worse than no diary: it looks like one saying nothing.</summary>
     public  static volatile string? LastError;
-    public  static string File_
+    public  static string FilePath
     {
         get => Path.Combine(AgentConfig.Folder, "agent.log");
     }
@@ -123,7 +123,7 @@ internal static class AgentLog
             lock (Gate)
             {
                 Directory.CreateDirectory(AgentConfig.Folder);
-                var f = File_;
+                var f = FilePath;
                 // Once the log passes 200,000 bytes it is cut to its last 400 lines before the
                 // next line is added, so it stays bounded without a second file.
                 if (File.Exists(f) && new FileInfo(f).Length > 200_000)

@@ -367,7 +367,7 @@ public sealed class MainForm : Form
         return (form, ok);
     }
 
-    static Label Text_(string text, int width = 560) => new()
+    static Label WrappedLabel(string text, int width = 560) => new()
     {
         Text = text, AutoSize = true, MaximumSize = new Size(width, 0),
     };
@@ -434,11 +434,11 @@ public sealed class MainForm : Form
     async Task RestartAsync(PcViewModel pc)
     {
         var search = new TextBox { Width = 560 };
-        var status = Text_("Asking " + pc.Name + " for its services…", 560);
+        var status = WrappedLabel("Asking " + pc.Name + " for its services…", 560);
         var list = new ListBox { Width = 560, Height = 280, IntegralHeight = false };
         // The labels are what gets shown, but what is restarted is the service's real name (shown next to it).
         var (box, ok) = Build("Restart a service on " + pc.Name, "Restart it", 600,
-            Text_("Type to find a service, for example Spooler:", 560), search, status, list);
+            WrappedLabel("Type to find a service, for example Spooler:", 560), search, status, list);
         using var dialog = box;
         ok.Enabled = false;
         var all = new List<ServiceInfo>();
@@ -492,9 +492,9 @@ public sealed class MainForm : Form
         // The path box is usable only when "Another file" is chosen.
         presetBox.SelectedIndexChanged += (_, _) => custom.Enabled = presetBox.SelectedIndex == 2;
         var (box, ok) = Build("Read a log on " + pc.Name, "Read it", 600,
-            Text_("Only the last part of the file is read, and nothing on the PC is changed.", 560),
+            WrappedLabel("Only the last part of the file is read, and nothing on the PC is changed.", 560),
             presetBox,
-            Text_("Another file, for example C:\\Program Files\\MyApp\\logs\\app.log:", 560),
+            WrappedLabel("Another file, for example C:\\Program Files\\MyApp\\logs\\app.log:", 560),
             custom);
         using var dialog = box;
         if (box.ShowDialog(this) != DialogResult.OK) return;
@@ -517,23 +517,23 @@ public sealed class MainForm : Form
         if (_svc.OnlineCount == 0) { Say("No PC is online", "None of your PCs is answering right now."); return; }
 
         string? file = null;
-        var fileText = Text_("No file chosen yet.", 560);
+        var fileText = WrappedLabel("No file chosen yet.", 560);
         var pick = new Button { Text = "Choose the installer (.exe)…", AutoSize = true };
         var pcs = new CheckedListBox { Width = 560, Height = 130, CheckOnClick = true, IntegralHeight = false };
         var online = _svc.Pcs.Where(p => p.Online).ToList();
         foreach (var p in online) pcs.Items.Add(p.Name, preselected.Contains(p));
         var options = new TextBox { Width = 560 };
         var (form, ok) = Build("Update a program", "Send and run", 600,
-            Text_("Choose the installer of the new version. It is sent to the PCs you tick, checked there that it arrived unchanged, and run. You see here whether it worked on each PC.", 560),
+            WrappedLabel("Choose the installer of the new version. It is sent to the PCs you tick, checked there that it arrived unchanged, and run. You see here whether it worked on each PC.", 560),
             pick, fileText,
-            Text_("Which PCs?", 560), pcs,
-            Text_("Options for the installer (most people leave this empty; for a silent install often /S or /quiet):", 560), options);
+            WrappedLabel("Which PCs?", 560), pcs,
+            WrappedLabel("Options for the installer (most people leave this empty; for a silent install often /S or /quiet):", 560), options);
         using var dialog = form;
 
-        void Update_() => ok.Enabled = file is not null && pcs.CheckedItems.Count > 0;
+        void Recheck() => ok.Enabled = file is not null && pcs.CheckedItems.Count > 0;
         // ItemCheck fires before the box's check state changes, so CheckedItems would still hold
-        // the old count here. BeginInvoke runs Update_ after the change has been applied.
-        pcs.ItemCheck += (_, _) => BeginInvoke(new Action(Update_));
+        // the old count here. BeginInvoke runs Recheck after the change has been applied.
+        pcs.ItemCheck += (_, _) => BeginInvoke(new Action(Recheck));
         pick.Click += (_, _) =>
         {
             using var d = new OpenFileDialog { Filter = "Programs (*.exe)|*.exe", Title = "Choose the installer" };
@@ -541,9 +541,9 @@ public sealed class MainForm : Form
             file = d.FileName;
             // Megabytes here are 1,000,000 bytes: 52,400,000 bytes shows as "52.4 MB".
             fileText.Text = Path.GetFileName(file) + "  (" + (new FileInfo(file).Length / 1000000.0).ToString("0.#") + " MB)";
-            Update_();
+            Recheck();
         };
-        Update_();
+        Recheck();
         if (form.ShowDialog(this) != DialogResult.OK || file is null) return;
         // Checked indices map straight onto online because the items were added in that order.
         // online is a snapshot taken before the dialog opened, so a PC that went offline meanwhile
@@ -555,7 +555,7 @@ public sealed class MainForm : Form
         working.ControlBox = false;
         var progress = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
         progress.Controls.Add(new ProgressBar { Style = ProgressBarStyle.Marquee, Width = 420 });
-        progress.Controls.Add(Text_($"{Path.GetFileName(file)} is going to {chosen.Count} PC(s). Installers can take a few minutes.", 420));
+        progress.Controls.Add(WrappedLabel($"{Path.GetFileName(file)} is going to {chosen.Count} PC(s). Installers can take a few minutes.", 420));
         working.Controls.Add(progress);
         working.Show(this);
         // The main window is disabled during the send and re-enabled on both the success and the
@@ -590,12 +590,12 @@ public sealed class MainForm : Form
 
     void AddPc()
     {
-        var status = Text_("Looking for PCs on your network…", 560);
+        var status = WrappedLabel("Looking for PCs on your network…", 560);
         var list = new ListBox { Width = 560, Height = 200, IntegralHeight = false };
         var again = new Button { Text = "Look again", AutoSize = true };
         var byKey = new Button { Text = "Send an invite link or a key…", AutoSize = true, DialogResult = DialogResult.Abort };
         var (form, ok) = Build("Add a PC", "Pair", 600,
-            Text_("Open ObvaTro on the PC you want to add. It shows up here; choose it and press Pair.", 560), status, list, again, byKey);
+            WrappedLabel("Open ObvaTro on the PC you want to add. It shows up here; choose it and press Pair.", 560), status, list, again, byKey);
         using var dialog = form;
         ok.Enabled = false;
         list.SelectedIndexChanged += (_, _) => ok.Enabled = list.SelectedItem is not null;
@@ -644,9 +644,9 @@ public sealed class MainForm : Form
         // Cancel and the window's X both cancel the token; FormClosing covers the second case.
         cancelButton.Click += (_, _) => { cancel.Cancel(); waiting.Close(); };
         var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Dock = DockStyle.Fill };
-        panel.Controls.Add(Text_(pc.Name + " now asks whether this PC may manage it. Check that it shows this code, then press Allow there:", 440));
+        panel.Controls.Add(WrappedLabel(pc.Name + " now asks whether this PC may manage it. Check that it shows this code, then press Allow there:", 440));
         panel.Controls.Add(code);
-        panel.Controls.Add(Text_("If the code there is different, press Decline there: something else answered.", 440));
+        panel.Controls.Add(WrappedLabel("If the code there is different, press Decline there: something else answered.", 440));
         panel.Controls.Add(cancelButton);
         waiting.Controls.Add(panel);
         waiting.FormClosing += (_, _) => cancel.Cancel();
@@ -691,7 +691,7 @@ public sealed class MainForm : Form
         var address = new ComboBox { Width = 280, DropDownStyle = ComboBoxStyle.DropDownList };
         var box = new TextBox { Multiline = true, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 9f), Size = new Size(580, 110) };
         // The invite is the default path: one link, no keys to copy around, and the other PC says who asked.
-        var inviteStatus = Text_("", 580);
+        var inviteStatus = WrappedLabel("", 580);
         var inviteBox = new TextBox { Multiline = false, ReadOnly = true, Width = 580, Visible = false };
         var inviteBtn = new Button { Text = "Make an invite link", AutoSize = true };
         var inviteCopy = new Button { Text = "Copy the link", AutoSize = true, Visible = false };
@@ -763,7 +763,7 @@ public sealed class MainForm : Form
         copy.Click += (_, _) => { try { Clipboard.SetText(box.Text); copy.Text = "Copied"; } catch { } };
         var close = new Button { Text = "Close", AutoSize = true, DialogResult = DialogResult.Cancel };
         var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Dock = DockStyle.Fill };
-        var head = Text_("Invite link", 580); head.Font = new Font(Font, FontStyle.Bold);
+        var head = WrappedLabel("Invite link", 580); head.Font = new Font(Font, FontStyle.Bold);
         panel.Controls.Add(head);
         panel.Controls.Add(inviteStatus);
         var call = new FlowLayoutPanel { AutoSize = true };
@@ -772,12 +772,12 @@ public sealed class MainForm : Form
         panel.Controls.Add(call);
         panel.Controls.Add(inviteBox);
         panel.Controls.Add(inviteCopy);
-        var manual = Text_("Or a pairing key", 580); manual.Font = new Font(Font, FontStyle.Bold); manual.Margin = new Padding(3, 14, 3, 3);
+        var manual = WrappedLabel("Or a pairing key", 580); manual.Font = new Font(Font, FontStyle.Bold); manual.Margin = new Padding(3, 14, 3, 3);
         panel.Controls.Add(manual);
-        panel.Controls.Add(Text_("The address the other PC uses to reach this PC:", 580));
+        panel.Controls.Add(WrappedLabel("The address the other PC uses to reach this PC:", 580));
         panel.Controls.Add(address);
         panel.Controls.Add(box);
-        panel.Controls.Add(Text_("On the other PC:\n" +
+        panel.Controls.Add(WrappedLabel("On the other PC:\n" +
                               "- ObvaTro (Windows 10 or 11): open it, choose the tab \"This PC\", press \"Let another PC manage this one\" and paste this key.\n" +
                               "- Only the small file ObvaTro-Agent.exe (also for Windows 7 and 8.1): run it, right-click its tray icon, choose \"Pair with a key…\" and paste this key.\n" +
                               "Both are in ObvaTro's folder on this PC, and on downloads.example/fleet-download.php.\n\n" +
@@ -824,9 +824,9 @@ public sealed class MainForm : Form
         var controls = new List<Control>
         {
             background, keepRunning, password, cancelKeys,
-            Text_((Capabilities.IsInstalled ? "What ObvaTro can do (installed):" : "What ObvaTro can do (this copy is not installed):"), 600),
+            WrappedLabel((Capabilities.IsInstalled ? "What ObvaTro can do (installed):" : "What ObvaTro can do (this copy is not installed):"), 600),
             list,
-            Text_("ObvaTro, controller " + _svc.Host.Version + "  ·  data in " + _svc.Host.StateDir, 600),
+            WrappedLabel("ObvaTro, controller " + _svc.Host.Version + "  ·  data in " + _svc.Host.StateDir, 600),
         };
         if (OldWindows.ThisPcIsOld)
             controls.Insert(0, new Label { Text = OldWindows.Banner, AutoSize = true, MaximumSize = new Size(600, 0), ForeColor = Color.FromArgb(196, 43, 28), Font = new Font("Segoe UI", 9f, FontStyle.Bold) });
@@ -853,7 +853,7 @@ public sealed class MainForm : Form
         var box = new TextBox { Width = 320, UseSystemPasswordChar = true };
         var error = new Label { AutoSize = true, ForeColor = Color.FromArgb(196, 43, 28), MaximumSize = new Size(520, 0) };
         var (form, ok) = Build("Choose a password", "Turn on", 560,
-            Text_("With a password on, the full control panel in your browser asks for it. This program opens it for you without asking. At least 8 characters.", 520),
+            WrappedLabel("With a password on, the full control panel in your browser asks for it. This program opens it for you without asking. At least 8 characters.", 520),
             box, error);
         using var dialog = form;
         // With DialogResult None, pressing OK no longer closes the dialog. It closes only through
@@ -928,8 +928,8 @@ public sealed class MainForm : Form
     {
         using var form = Dialog("This PC", 600);
         var title = new Label { AutoSize = true, Font = new Font("Segoe UI", 12f, FontStyle.Bold), MaximumSize = new Size(560, 0) };
-        var sub = Text_("");
-        var explain = Text_(""); explain.ForeColor = Color.DimGray;
+        var sub = WrappedLabel("");
+        var explain = WrappedLabel(""); explain.ForeColor = Color.DimGray;
         var pair = new Button { Text = "Let another PC manage this one…", AutoSize = true };
         var service = new Button { Text = "Keep it running in the background…", AutoSize = true };
         var stop = new Button { Text = "Stop being managed…", AutoSize = true };
@@ -1025,7 +1025,7 @@ public sealed class MainForm : Form
     {
         var box = new TextBox { Multiline = true, Width = 560, Height = 90, ScrollBars = ScrollBars.Vertical };
         var (form, ok) = Build("Let another PC manage this one", "Pair", 600,
-            Text_("On the PC that will manage this one: open ObvaTro, press Add a PC, and copy the key it shows. " +
+            WrappedLabel("On the PC that will manage this one: open ObvaTro, press Add a PC, and copy the key it shows. " +
                   "The key works once and for 10 minutes. Paste it here:", 560), box);
         using var dialog = form;
         if (form.ShowDialog(this) != DialogResult.OK) return;

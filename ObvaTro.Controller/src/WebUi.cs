@@ -172,20 +172,20 @@ public static class WebUi
         ui.Audit($"PANEL  {Describe(cmd)} on {device.MachineName}");
         device.Enqueue(cmd);
         var r = await device.WaitForResultAsync(cmd.Id, TimeSpan.FromSeconds(40));
-        return $"<h2>{E(Describe(cmd))} on {E(device.MachineName)}: {(r.Ok ? "done" : "failed")}</h2>"
-            + $"<pre>{E(r.Output ?? "")}</pre><p><a href=\"/\">Back</a></p>";
+        return $"<h2>{Encode(Describe(cmd))} on {Encode(device.MachineName)}: {(r.Ok ? "done" : "failed")}</h2>"
+            + $"<pre>{Encode(r.Output ?? "")}</pre><p><a href=\"/\">Back</a></p>";
     }
 
     private static string Home(UiContext ui, Panel p)
     {
-        var html = new StringBuilder($"<p>Version {E(ui.Version)} · agents connect on port {ui.FleetPort} · certificate {E(ui.Thumbprint)}</p>");
+        var html = new StringBuilder($"<p>Version {Encode(ui.Version)} · agents connect on port {ui.FleetPort} · certificate {Encode(ui.Thumbprint)}</p>");
         html.Append("<h2>PCs</h2><table><tr><th>PC</th><th>State</th><th>Actions</th></tr>");
         foreach (var d in ui.Fleet.Devices.Values.OrderBy(d => d.MachineName, StringComparer.OrdinalIgnoreCase))
         {
             string state = d.Online ? "Online" : d.LastSeen == DateTimeOffset.MinValue ? "Not seen since the controller started"
                 : $"Offline, last seen {d.LastSeen.ToLocalTime():yyyy-MM-dd HH:mm:ss}";
-            html.Append($"<tr><td>{E(d.MachineName)}<br><small>{E(d.Id)}</small></td><td>{state}</td><td>"
-                + $"<form method=\"post\" action=\"/act\"><input type=\"hidden\" name=\"dev\" value=\"{E(d.Id)}\">"
+            html.Append($"<tr><td>{Encode(d.MachineName)}<br><small>{Encode(d.Id)}</small></td><td>{state}</td><td>"
+                + $"<form method=\"post\" action=\"/act\"><input type=\"hidden\" name=\"dev\" value=\"{Encode(d.Id)}\">"
                 + "<button name=\"a\" value=\"check\">Check</button> <input name=\"arg\" placeholder=\"service name or log path\"> "
                 + "<button name=\"a\" value=\"restart\">Restart service</button> <button name=\"a\" value=\"log\">Read log</button></form></td></tr>");
         }
@@ -193,8 +193,8 @@ public static class WebUi
         html.Append("</table><h2>History</h2><table><tr><th>When</th><th>PC</th><th>What</th><th>Result</th></tr>");
         lock (p)
             foreach (var e in Enumerable.Reverse(p.History).Take(100))
-                html.Append($"<tr><td>{e.When.ToLocalTime():yyyy-MM-dd HH:mm:ss}</td><td>{E(e.Pc)}</td><td>{E(e.What)}</td>"
-                    + $"<td>{(e.Ok ? "done" : "failed")}: {E(e.Text)}</td></tr>");
+                html.Append($"<tr><td>{e.When.ToLocalTime():yyyy-MM-dd HH:mm:ss}</td><td>{Encode(e.Pc)}</td><td>{Encode(e.What)}</td>"
+                    + $"<td>{(e.Ok ? "done" : "failed")}: {Encode(e.Text)}</td></tr>");
         return html.Append("</table>").ToString();
     }
 
@@ -221,5 +221,5 @@ public static class WebUi
         _ => c.Action.ToString(),
     };
 
-    private static string E(string s) => WebUtility.HtmlEncode(s);
+    private static string Encode(string s) => WebUtility.HtmlEncode(s);
 }
