@@ -27,7 +27,7 @@ public sealed class LanBeacon : IDisposable
     private int _asking;
     private readonly CancellationTokenSource _stop = new();
 
-    public LanBeacon(Func<PairRequest, Task<bool>> ask, Action<string>? log = null, int port = 47835)
+    public LanBeacon(Func<PairRequest, Task<bool>> ask, Action<string>? log = null, int port = LanPairing.Port)
     {
         _ask = ask;
         _log = log;
@@ -137,7 +137,7 @@ public sealed class LanFinder : IDisposable
     /// </summary>
     private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Any, 0)) { EnableBroadcast = true };
 
-    public LanFinder(int port = 47835) { _port = port; }
+    public LanFinder(int port = LanPairing.Port) { _port = port; }
 
     /// <param name="ignoreId">An id to leave out of the results.
     /// Every tab on one PC runs its own listener with one identity, so PCs are told
