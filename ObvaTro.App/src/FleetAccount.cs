@@ -272,13 +272,13 @@ public sealed class FleetAccount {
     /// <summary>
     /// SetLastError is needed for Marshal.GetLastWin32Error to report the failure code.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("crypt32.dll", SetLastError = true)]
+    [DllImport("crypt32.dll", SetLastError = true)]
     private static extern bool CryptProtectData(ref Blob input, string description, IntPtr entropy,
         IntPtr reserved, IntPtr prompt, int flags, ref Blob output);
-    [System.Runtime.InteropServices.DllImport("crypt32.dll", SetLastError = true)]
+    [DllImport("crypt32.dll", SetLastError = true)]
     private static extern bool CryptUnprotectData(ref Blob input, IntPtr description, IntPtr entropy,
         IntPtr reserved, IntPtr prompt, int flags, ref Blob output);
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     private static extern IntPtr LocalFree(IntPtr mem);
     [StructLayout(LayoutKind.Sequential)]
     private struct Blob { public int Size; public IntPtr Data; }

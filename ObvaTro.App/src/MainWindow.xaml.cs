@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window
         // With no path typed, the dialog closes without reading anything.
         if (path.Length == 0) return;
         FleetResult result = await _svc.ReadFileAsync(pc, path);
-        TextBox box = ReadOnlyBox(result.Ok ? result.Output : result.Output, 320);
+        TextBox box = ReadOnlyBox(result.Output, 320);
         ContentDialog shown = new()
         {
             Title = result.Ok ? path : "Could not read it",
@@ -926,13 +926,12 @@ public sealed partial class MainWindow : Window
         // Taken before the dialog opens, so only an actual change turns the password on or off.
         bool wasPassword = password.IsOn;
         Button cancelKeys = new() { Content = "Cancel pairing keys nobody used" };
-        cancelKeys.Click += async (_, _) =>
+        cancelKeys.Click += (_, _) =>
         {
             // Keys are cancelled as soon as the button is pressed, even if the dialog is then
             // cancelled.
             int n = _svc.CancelUnusedKeys();
             cancelKeys.Content = n == 0 ? "No unused key" : $"Cancelled {n}";
-            await Task.CompletedTask;
         };
 
         // ---- what this copy can do --------------------------------------

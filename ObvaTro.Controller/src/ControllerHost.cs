@@ -131,7 +131,7 @@ public sealed class ControllerHost : IAsyncDisposable
             {
                 // The probe binds and releases at once. It only shows the port was free at this
                 // moment.
-                try { var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, uiPort); probe.Start(); probe.Stop(); }
+                try { var probe = new TcpListener(IPAddress.Loopback, uiPort); probe.Start(); probe.Stop(); }
                 catch (Exception) { GuiLog($"The settings page needs port {uiPort} on this PC and it is in use; the controller runs without the page. (Set OBVATRO_UI_PORT to another port.)"); uiPort = 0; }
             }
 
@@ -148,7 +148,7 @@ public sealed class ControllerHost : IAsyncDisposable
                 // HTTP and listens on loopback only.
                 k.ListenAnyIP(port, o => o.UseHttps(new HttpsConnectionAdapterOptions { ServerCertificate = cert }));
                 // The settings page only ever listens on the loopback interface of this PC.
-                if (uiPort > 0) k.Listen(System.Net.IPAddress.Loopback, uiPort);
+                if (uiPort > 0) k.Listen(IPAddress.Loopback, uiPort);
                 // Agent zips carry fleet-web with its bundled .NET runtime: about 27 MB.
                 k.Limits.MaxRequestBodySize = 30_000_000;
             });
