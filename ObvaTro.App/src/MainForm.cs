@@ -561,7 +561,7 @@ public sealed class MainForm : Form
         // The main window is disabled during the send and re-enabled on both the success and the
         // error path.
         Enabled = false;
-        List<(PcViewModel, FleetResult)> result;
+        List<(PcViewModel pc, FleetResult result)> result;
         try { result = await _svc.RunFileAsync(chosen, file, options.Text); }
         catch (Exception e) { working.Close(); Enabled = true; Say("Could not send the file", e.Message); return; }
         working.Close();
@@ -572,8 +572,8 @@ public sealed class MainForm : Form
         Refill();
 
         // The summary dialog allows 320 characters per PC, twice what fits in the list's note.
-        var lines = result.Select(r => (r.Item2.Ok ? "OK      " : "FAILED  ") + r.Item1.Name + "\n      " + Shorten(r.Item2.Output, 320));
-        Say(result.All(r => r.Item2.Ok) ? "Done on every PC" : "Not every PC finished", string.Join("\n\n", lines));
+        var lines = result.Select(r => (r.result.Ok ? "OK      " : "FAILED  ") + r.pc.Name + "\n      " + Shorten(r.result.Output, 320));
+        Say(result.All(r => r.result.Ok) ? "Done on every PC" : "Not every PC finished", string.Join("\n\n", lines));
     }
 
     void Remove(PcViewModel pc)
